@@ -24,13 +24,13 @@ namespace Extensions {
 				if(EmptyLeft) {
 					xMin++;
 					for(int i = yMin; i < yMax; i++) {
-						if(Marshal.ReadByte(ptr + i * bmpdata.Stride + xMin * 4) != 0x00) {EmptyLeft = false; break;}
+						if(Marshal.ReadByte(ptr + i * bmpdata.Stride + (xMin - 1) * 4) != 0x00) {xMin--; EmptyLeft = false; break;}
 					}
 				}
 				if(EmptyUp) {
 					yMin++;
 					for(int i = xMin; i < xMax; i++) {
-						if(Marshal.ReadByte(ptr + yMin * bmpdata.Stride + i * 4) != 0x00) {EmptyUp = false; break;}
+						if(Marshal.ReadByte(ptr + (yMin - 1) * bmpdata.Stride + i * 4) != 0x00) {yMin--; EmptyUp = false; break;}
 					}
 				}
 				if(EmptyRight) {
