@@ -1065,9 +1065,10 @@ namespace SpritePet
             Extensions.BitStream OutStream;
             int TransparentIndex = NewColors.FindIndex(a => a.A == 0);
             // The table is rounded up to a power of two because GIF colour tables and LZW root
-            // codes come in power-of-two counts. Example: 5 colours give TableStart 8, and the
-            // clear code is 8.
-            int TableStart = (int)Math.Pow(2, Math.Ceiling(Math.Log(NewColors.Count, 2)));
+            // codes come in power-of-two counts, and to at least 4 because the GIF LZW minimum
+            // code size is at least 2. Example: 5 colours give TableStart 8, and the clear code
+            // is 8; 2 colours give TableStart 4, and the clear code is 4.
+            int TableStart = (int)Math.Pow(2, Math.Max(2, Math.Ceiling(Math.Log(NewColors.Count, 2))));
 
             MemoryStream Uncompressed = new MemoryStream();
             // Locks the bitmap in 32-bit ARGB format, so every pixel is four bytes and a row
@@ -1116,9 +1117,9 @@ namespace SpritePet
 
             CompressedBlock = new MemoryStream();
             OutStream = new Extensions.BitStream(CompressedBlock);
-            // The minimum code size is at least 2 bits even for a two-colour table, because the
-            // GIF LZW encoding does not allow a code size of 1. Example: 2 colours give
-            // CountBits(1) = 1, which is raised to 2. 16 colours give CountBits(15) = 4.
+            // The minimum code size is the bit count of the root codes, at least 2 bits, because
+            // the GIF LZW encoding does not allow a code size of 1. Example: 2 colours give
+            // CountBits(3) = 2. 16 colours give CountBits(15) = 4.
             byte MinimumCodeLength = (byte)Math.Max(2, Extensions.Ext.CountBits(TableStart - 1));
             Output.WriteByte((byte)MinimumCodeLength);
             // LZW codes start one bit wider than the minimum code size, so the clear code
@@ -1139,37 +1140,49 @@ namespace SpritePet
                     CodeTable.Add(CurrentBuffer);
                     HashCodeTable.Add(MakeHash(CurrentBuffer));
                     // Code width grows once the table has filled the current width. The cap is 12
-                    // bits (4096 codes). At that point a clear code is sent, the width returns to
+                    // bits (codes up to 4095). When the new string would take code 4096, the code
+                    // for the longest known prefix is sent, then a clear code; the width returns to
                     // its starting value and every learned string is dropped, so encoder and
                     // decoder rebuild the same table.
-                    if (CodeTable.Count >= (1 << WorkingCodeLength) + 2)
+                    if (CodeTable.Count > 4096)
                     {
-                        if (WorkingCodeLength == 12)
-                        {
-                            OutStream.WriteBits((ClearCode), (WorkingCodeLength));
-                            WorkingCodeLength = (byte)(MinimumCodeLength + 1);
-                            HashCodeTable = new List<byte>();
-                            CodeTable.RemoveRange(TableStart + 2, CodeTable.Count - TableStart - 2);
-                        }
-                        else
+                        OutStream.WriteBits(FindInCodeTable(CodeTable, PriorBuffer), WorkingCodeLength);
+                        OutStream.WriteBits((ClearCode), (WorkingCodeLength));
+                        WorkingCodeLength = (byte)(MinimumCodeLength + 1);
+                        HashCodeTable = new List<byte>();
+                        CodeTable.RemoveRange(TableStart + 2, CodeTable.Count - TableStart - 2);
+                    }
+                    else
+                    {
+                        if (CodeTable.Count >= (1 << WorkingCodeLength) + 2)
                         {
                             WorkingCodeLength++;
                         }
+                        // Before this point CurrentBuffer held PriorBuffer plus the new pixel, and
+                        // that string has just been added to the table. The code for the longest
+                        // known prefix is emitted at the width that is current after any increase.
+                        // Decoders expect that width, so this line must stay after the width check.
+                        OutStream.WriteBits(FindInCodeTable(CodeTable, PriorBuffer), WorkingCodeLength);
                     }
-                    // Before this point CurrentBuffer held PriorBuffer plus the new pixel, and
-                    // that string has just been added to the table. The code for the longest known
-                    // prefix is emitted at the width that is current after any increase. Decoders
-                    // expect that width, so this line must stay after the width check.
-                    OutStream.WriteBits(FindInCodeTable(CodeTable, PriorBuffer), WorkingCodeLength);
                     // The unmatched pixel starts the next string. Single pixels always resolve to
                     // their own index without a table search.
                     CurrentBuffer = new List<Int16> { Pixel };
                 }
                 PriorBuffer = new List<short>(CurrentBuffer);
             }
-            // Flushes the last pending string. The end-of-information code follows at the same
-            // width.
+            // Flushes the last pending string, then the end-of-information code. A decoder adds a
+            // table entry for each code it reads after the first and widens its codes as soon as
+            // its next free code reaches 1 << width, so each of these two codes may need one more
+            // bit, up to 12.
+            if (WorkingCodeLength < 12 && CodeTable.Count > (1 << WorkingCodeLength))
+            {
+                WorkingCodeLength++;
+            }
             OutStream.WriteBits(FindInCodeTable(CodeTable, PriorBuffer), WorkingCodeLength);
+            if (WorkingCodeLength < 12 && CodeTable.Count >= (1 << WorkingCodeLength))
+            {
+                WorkingCodeLength++;
+            }
             OutStream.WriteBits((IdentifierCode), WorkingCodeLength);
             CompressedBlock.Position = 0;
             byte[] PartialRead;
