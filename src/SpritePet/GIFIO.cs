@@ -891,7 +891,7 @@ namespace SpritePet
             {
                 if (Colors[i].Count > 256)
                 {
-                    throw new ArgumentException("Frame {0} uses more than 256 colors", i.ToString());
+                    throw new ArgumentException(string.Format("Frame {0} uses more than 256 colors", i));
                 }
                 for (int j = 0; j < Colors[i].Count; j++)
                 {
@@ -993,12 +993,14 @@ namespace SpritePet
                     }
                     else
                     {
-                        WriteImage(Frames[Frame].Clone(DifferenceRectangle, System.Drawing.Imaging.PixelFormat.Format32bppArgb), GlobalColors, ColorResolution).WriteTo(CurrentFrame);
+                        Bitmap Region = Frames[Frame].Clone(DifferenceRectangle, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                        WriteImage(Region, GlobalColors, ColorResolution).WriteTo(CurrentFrame);
+                        Region.Dispose();
                     }
                 }
                 else
                 {
-                    Colors[Frame].Sort((a, b) => a.Value.CompareTo(b.Value));
+                    Colors[Frame].Sort((a, b) => b.Value.CompareTo(a.Value));
                     List<Color> LocalColors = new List<Color>();
                     for (int i = 0; i < Colors[Frame].Count && i < 256; i++)
                     {
@@ -1026,7 +1028,9 @@ namespace SpritePet
                     }
                     else
                     {
-                        WriteImage(Frames[Frame].Clone(DifferenceRectangle, System.Drawing.Imaging.PixelFormat.Format32bppArgb), LocalColors, ColorResolution).WriteTo(CurrentFrame);
+                        Bitmap Region = Frames[Frame].Clone(DifferenceRectangle, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                        WriteImage(Region, LocalColors, ColorResolution).WriteTo(CurrentFrame);
+                        Region.Dispose();
                     }
                 }
                 OutputFrames[Frame] = CurrentFrame;

@@ -224,20 +224,21 @@ namespace SpritePet {
 		public static Bitmap ConstructSprite(BNFrame Frame, int AltSprite, bool Transparency) {
 			var bmpout = new Bitmap(0x180, 0x180);
 			var g = Graphics.FromImage(bmpout);
-			var Palette = CreateARGBPalette(Frame.Palettes[Frame.Objects[AltSprite][0].Palette]);
-
-			if(Transparency) Palette[0] = Color.Transparent;
 			var iSPRITE_SIZE = new short[] { 0x20, 0x80, 0x200, 0x800, 0x40, 0x80, 0x100, 0x400, 0x40, 0x80, 0x100, 0x400 };
 			var iSPRITE_WIDTH = new byte[] { 1, 2, 4, 8, 2, 4, 4, 8, 1, 1, 2, 4 };
 			foreach(var obj in Frame.Objects[AltSprite]) {
+				var Palette = CreateARGBPalette(Frame.Palettes[obj.Palette]);
+				if(Transparency) Palette[0] = Color.Transparent;
 				int sindex = (obj.Shape << 2) + obj.Size;
 				var tileset = Frame.Tileset.Skip(obj.TileNumber * 0x20).Take(iSPRITE_SIZE[sindex]).ToArray();
 				var meta = RenderTiled4BPP(tileset, Palette, iSPRITE_WIDTH[sindex]);
 				if(obj.HFlip) meta.RotateFlip(RotateFlipType.RotateNoneFlipX);
 				if(obj.VFlip) meta.RotateFlip(RotateFlipType.Rotate180FlipX);
 				g.DrawImageUnscaled(meta, 0xC0 + obj.XLoc, 0xC0 + obj.YLoc);
+				meta.Dispose();
 			}
 
+			g.Dispose();
 			return bmpout;
 		} //ConstructSprite(BNFrame Frame, int AltSprite, bool Transparency)
 

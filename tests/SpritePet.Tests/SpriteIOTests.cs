@@ -90,6 +90,13 @@ namespace SpritePet.Tests {
 
 			AssertPixel(Magenta, SpriteIO.ConstructSprite(frame, 0, false), 183, 183);
 			AssertPixel(Color.FromArgb(132, 132, 132), SpriteIO.ConstructSprite(frame, 1, true), 189, 188);
+			//each object is drawn in its own palette
+			var obj = frame.Objects[0][1];
+			obj.Palette = 1;
+			frame.Objects[0][1] = obj;
+			sprite = SpriteIO.ConstructSprite(frame, 0, true);
+			AssertPixel(Color.FromArgb(132, 132, 132), sprite, 192, 176);
+			AssertPixel(White, sprite, 176, 176);
 		} //DrawsFrame()
 
 		[Fact]
