@@ -21,16 +21,16 @@ namespace SpritePet {
 
 				long start = Stream.Position;
 				var allPtrs = new List<long>();
-				var tempPtrs = new List<long>();
-				CollectPointers(Stream, reader, start, ref tempPtrs);
+				var animationPtrs = new List<long>();
+				CollectPointers(Stream, reader, start, ref animationPtrs);
 				this.Animations = new List<List<BNFrame>>();
-				for(int i = 0; i < tempPtrs.Count; i++) {
-					var node = new List<BNFrame>();
-					allPtrs.Add(start + tempPtrs[i]);
+				for(int i = 0; i < animationPtrs.Count; i++) {
+					var animation = new List<BNFrame>();
+					allPtrs.Add(start + animationPtrs[i]);
 					int curFrame = 0;
 					BNFrame frame = new BNFrame();
 					do {
-						Stream.Position = start + tempPtrs[i] + 0x14 * curFrame++;
+						Stream.Position = start + animationPtrs[i] + 0x14 * curFrame++;
 						long tilesetPtr = reader.ReadInt32();
 						long paletteArrayPtr = reader.ReadInt32();
 						long bgDataPtr = reader.ReadInt32();
@@ -52,64 +52,64 @@ namespace SpritePet {
 						Stream.Position = start + bgDataPtr;
 						allPtrs.Add(Stream.Position);
 						long bgOffset = Stream.Position;
-						List<long> tempPtrs2 = new List<long>();
-						CollectPointers(Stream, reader, bgOffset, ref tempPtrs2);
+						List<long> dataListPtrs = new List<long>();
+						CollectPointers(Stream, reader, bgOffset, ref dataListPtrs);
 						frame.UnknownData = new List<List<byte[]>>();
-						foreach(var ptr1 in tempPtrs2) {
-							Stream.Position = bgOffset + ptr1;
+						foreach(var ptr in dataListPtrs) {
+							Stream.Position = bgOffset + ptr;
 							allPtrs.Add(Stream.Position);
-							var list1 = new List<byte[]>();
+							var dataList = new List<byte[]>();
 							while((byte)Stream.ReadByte() != 0xff) {
 								Stream.Position--;
-								list1.Add(reader.ReadBytes(3));
+								dataList.Add(reader.ReadBytes(3));
 							}
-							frame.UnknownData.Add(list1);
+							frame.UnknownData.Add(dataList);
 						}
 
 						Stream.Position = start + metatileArrayPtr;
 						allPtrs.Add(Stream.Position);
 						long metaOffset = Stream.Position;
-						List<long> tempPtrs3 = new List<long>();
-						CollectPointers(Stream, reader, metaOffset, ref tempPtrs3);
+						List<long> objectListPtrs = new List<long>();
+						CollectPointers(Stream, reader, metaOffset, ref objectListPtrs);
 						frame.Objects = new List<List<BNOBJ>>();
-						foreach(long ptr2 in tempPtrs3) {
-							Stream.Position = metaOffset + ptr2;
+						foreach(long ptr in objectListPtrs) {
+							Stream.Position = metaOffset + ptr;
 							allPtrs.Add(Stream.Position);
-							var list2 = new List<BNOBJ>();
+							var objectList = new List<BNOBJ>();
 							while((byte)Stream.ReadByte() != 0xff) {
 								Stream.Position--;
-								list2.Add(new BNOBJ(reader));
+								objectList.Add(new BNOBJ(reader));
 							}
-							frame.Objects.Add(list2);
+							frame.Objects.Add(objectList);
 						}
 
-						node.Add(frame);
+						animation.Add(frame);
 					} while((frame.AnimationSettings[2] & 0x80) == 0);
-					this.Animations.Add(node);
-				} //foreach location
+					this.Animations.Add(animation);
+				} //foreach animation
 				allPtrs.Add(Stream.Length);
 				allPtrs = allPtrs.Distinct().ToList(); allPtrs.Sort();
 
 				//PALETTES
-				for(int pi = 0; pi < tempPtrs.Count; pi++) {
-					var curNode = this.Animations[pi];
-					for(int ci = 0; ci < curNode.Count; ci++) {
-						var curFrame = curNode[ci];
-						Stream.Position = start + tempPtrs[pi] + 4 + ci * 20;
+				for(int pi = 0; pi < animationPtrs.Count; pi++) {
+					var animation = this.Animations[pi];
+					for(int ci = 0; ci < animation.Count; ci++) {
+						var curFrame = animation[ci];
+						Stream.Position = start + animationPtrs[pi] + 4 + ci * 20;
 						Stream.Position = start + reader.ReadInt32();
-						byte PaletteNum = 16;
+						byte paletteCount = 16;
 						if((allPtrs[allPtrs.IndexOf(Stream.Position) + 1] - Stream.Position - 4) % 32 == 0)
-							PaletteNum = (byte)((allPtrs[allPtrs.IndexOf(Stream.Position) + 1] - Stream.Position - 4) >> 5);
+							paletteCount = (byte)((allPtrs[allPtrs.IndexOf(Stream.Position) + 1] - Stream.Position - 4) >> 5);
 						curFrame.Palettes = new List<ushort[]>();
 						Stream.Position += 4;
-						for(int j = 0; j < PaletteNum; j++) {
+						for(int j = 0; j < paletteCount; j++) {
 							curFrame.Palettes.Add(new ushort[16]);
 							for(int k = 0; k < 16; k++)
 								curFrame.Palettes[j][k] = reader.ReadUInt16();
 						}
-						curNode[ci] = curFrame;
+						animation[ci] = curFrame;
 					} //foreach frame
-					this.Animations[pi] = curNode;
+					this.Animations[pi] = animation;
 				} //foreach animation
 
 				reader.Dispose();
@@ -250,9 +250,9 @@ namespace SpritePet {
 
 			//Oversize means width or height is more than 0x40
 			if(region.Width > 0x40 || region.Height > 0x40) {
-				var ratio = Math.Min(((double)ret.Width) / ((double)region.Width), ((double)ret.Height) / ((double)region.Height));
-				int w = (int)Math.Round((double)((double)region.Width * ratio), MidpointRounding.AwayFromZero);
-				int h = (int)Math.Round((double)((double)region.Height * ratio), MidpointRounding.AwayFromZero);
+				var ratio = Math.Min((double)ret.Width / region.Width, (double)ret.Height / region.Height);
+				int w = (int)Math.Round(region.Width * ratio, MidpointRounding.AwayFromZero);
+				int h = (int)Math.Round(region.Height * ratio, MidpointRounding.AwayFromZero);
 				var srcRect = new Rectangle(region.Left, region.Top, region.Width, region.Height);
 				var dstRect = new Rectangle(ret.Width - w >> 1, ret.Height - h >> 1, w, h);
 				g.DrawImage(Input, dstRect, srcRect, GraphicsUnit.Pixel);
