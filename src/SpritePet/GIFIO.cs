@@ -276,11 +276,11 @@ namespace SpritePet
             {
                 return Color.FromArgb(this.ColorBytes[ColorIndex][0], this.ColorBytes[ColorIndex][1], this.ColorBytes[ColorIndex][2]);
             }
-            public void SetColor(Color NewColor, int GlobalColorTableSize)
+            public void SetColor(Color NewColor, int ColorIndex)
             {
-                this.ColorBytes[GlobalColorTableSize][0] = NewColor.R;
-                this.ColorBytes[GlobalColorTableSize][1] = NewColor.G;
-                this.ColorBytes[GlobalColorTableSize][2] = NewColor.B;
+                this.ColorBytes[ColorIndex][0] = NewColor.R;
+                this.ColorBytes[ColorIndex][1] = NewColor.G;
+                this.ColorBytes[ColorIndex][2] = NewColor.B;
             }
 
             public GifColorTable(Color[] Palette, int ColorResolution)
@@ -963,10 +963,6 @@ namespace SpritePet
                     {
                         ScreenDescriptor.GlobalColorTableUsed = true;
                         ScreenDescriptor.GlobalColorTableSize = GlobalColors.Count;
-                        // Reading the size back and writing it again leaves the stored exponent
-                        // unchanged. Example: 5 colours give the exponent ceil(log2 5) - 1 = 2,
-                        // which reads back as 8.
-                        ScreenDescriptor.GlobalColorTableSize = ScreenDescriptor.GlobalColorTableSize;
                         ScreenDescriptor.ColorTableSorted = true;
                         GlobalColorTable = new GifColorTable(GlobalColors.ToArray(), ColorResolution);
                         GlobalColorTableWritten = true;
@@ -1078,9 +1074,9 @@ namespace SpritePet
             // Locks the bitmap in 32-bit ARGB format, so every pixel is four bytes and a row
             // begins at y * Stride.
             BitmapData Source = Image.LockBits(new Rectangle(0, 0, Image.Width, Image.Height), ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            for (Int32 y = 0; y < Image.Height; y++)
+            for (int y = 0; y < Image.Height; y++)
             {
-                for (Int32 x = 0; x < Image.Width; x++)
+                for (int x = 0; x < Image.Width; x++)
                 {
                     Color Pixel = Color.FromArgb(Marshal.ReadInt32(Source.Scan0, (y * Source.Stride) + (x * 4)));
                     if (Pixel.A == 0)
@@ -1112,7 +1108,7 @@ namespace SpritePet
                 CodeTable.Add(new List<short> { i });
             }
             short ClearCode = (short)CodeTable.Count;
-            short IdentifierCode = (short)(ClearCode + 1);
+            short EndCode = (short)(ClearCode + 1);
             CodeTable.Add(new List<short>());
             CodeTable.Add(new List<short>());
             // Learned strings begin after the clear and end codes. FindInCodeTable adds this
@@ -1125,12 +1121,12 @@ namespace SpritePet
             // the GIF LZW encoding does not allow a code size of 1. Example: 2 colours give
             // CountBits(3) = 2. 16 colours give CountBits(15) = 4.
             byte MinimumCodeLength = (byte)Math.Max(2, Extensions.Ext.CountBits(TableStart - 1));
-            Output.WriteByte((byte)MinimumCodeLength);
+            Output.WriteByte(MinimumCodeLength);
             // LZW codes start one bit wider than the minimum code size, so the clear code
             // (TableStart) and the end code (TableStart + 1) fit. Example: minimum 4 gives 5-bit
             // codes, which cover 0..31.
             byte WorkingCodeLength = (byte)(MinimumCodeLength + 1);
-            OutStream.WriteBits((ClearCode), (WorkingCodeLength));
+            OutStream.WriteBits(ClearCode, WorkingCodeLength);
             List<short> PriorBuffer = new List<short>();
             List<short> CurrentBuffer = new List<short>(PriorBuffer);
 
@@ -1138,8 +1134,7 @@ namespace SpritePet
             {
                 short Pixel = (short)Uncompressed.ReadByte();
                 CurrentBuffer.Add(Pixel);
-                int CodeVariant = FindInCodeTable(CodeTable, CurrentBuffer);
-                if (CodeVariant == -1)
+                if (FindInCodeTable(CodeTable, CurrentBuffer) == -1)
                 {
                     CodeTable.Add(CurrentBuffer);
                     HashCodeTable.Add(MakeHash(CurrentBuffer));
@@ -1151,7 +1146,7 @@ namespace SpritePet
                     if (CodeTable.Count > 4096)
                     {
                         OutStream.WriteBits(FindInCodeTable(CodeTable, PriorBuffer), WorkingCodeLength);
-                        OutStream.WriteBits((ClearCode), (WorkingCodeLength));
+                        OutStream.WriteBits(ClearCode, WorkingCodeLength);
                         WorkingCodeLength = (byte)(MinimumCodeLength + 1);
                         HashCodeTable = new List<byte>();
                         CodeTable.RemoveRange(TableStart + 2, CodeTable.Count - TableStart - 2);
@@ -1170,7 +1165,7 @@ namespace SpritePet
                     }
                     // The unmatched pixel starts the next string. Single pixels always resolve to
                     // their own index without a table search.
-                    CurrentBuffer = new List<Int16> { Pixel };
+                    CurrentBuffer = new List<short> { Pixel };
                 }
                 PriorBuffer = new List<short>(CurrentBuffer);
             }
@@ -1187,7 +1182,7 @@ namespace SpritePet
             {
                 WorkingCodeLength++;
             }
-            OutStream.WriteBits((IdentifierCode), WorkingCodeLength);
+            OutStream.WriteBits(EndCode, WorkingCodeLength);
             CompressedBlock.Position = 0;
             byte[] PartialRead;
             // Compressed bytes are written as sub-blocks of at most 255 bytes, each with a length
@@ -1217,12 +1212,12 @@ namespace SpritePet
             {
                 return IndexBuffer[0];
             }
-            int Code = MakeHash(IndexBuffer);
+            int Hash = MakeHash(IndexBuffer);
 
             List<int> PartialMatches = new List<int>();
             for (int i = 0; i < HashCodeTable.Count; i++)
             {
-                if (HashCodeTable[i] == Code)
+                if (HashCodeTable[i] == Hash)
                 {
                     PartialMatches.Add(i);
                 }
@@ -1247,13 +1242,12 @@ namespace SpritePet
         /// random permutation built in the constructor. The result always fits in a byte, so values
         /// must stay in 0..255 to index HashTable.
         /// </summary>
-        private byte MakeHash(List<Int16> Code)
+        private byte MakeHash(List<short> Code)
         {
             int Hash = 0;
             foreach (var Datum in Code)
             {
-                int Offset = Datum;
-                Hash = HashTable[Hash ^ Offset];
+                Hash = HashTable[Hash ^ Datum];
             }
             return (byte)Hash;
         }
@@ -1271,9 +1265,9 @@ namespace SpritePet
             Color TransparentColor = Color.FromArgb(0, (Color.Transparent.R >> Bits), (Color.Transparent.G >> Bits), (Color.Transparent.B >> Bits));
             InitialValues.Add(TransparentColor, 0);
 
-            for (Int32 y = 0; y < Frame.Height; y++)
+            for (int y = 0; y < Frame.Height; y++)
             {
-                for (Int32 x = 0; x < Frame.Width; x++)
+                for (int x = 0; x < Frame.Width; x++)
                 {
                     Color Pixel = Extensions.Ext.GetPixel(Source, x, y);
                     if (Pixel.A == 0)
@@ -1293,8 +1287,7 @@ namespace SpritePet
                 }
             }
             Frame.UnlockBits(Source);
-            List<KeyValuePair<Color, int>> Output = InitialValues.ToList();
-            return Output;
+            return InitialValues.ToList();
         }
     }
 }
