@@ -1149,7 +1149,7 @@ namespace SpritePet
                         OutStream.WriteBits(ClearCode, WorkingCodeLength);
                         WorkingCodeLength = (byte)(MinimumCodeLength + 1);
                         HashCodeTable = new List<byte>();
-                        CodeTable.RemoveRange(TableStart + 2, CodeTable.Count - TableStart - 2);
+                        CodeTable.RemoveRange(CodeTableHashStart, CodeTable.Count - CodeTableHashStart);
                     }
                     else
                     {
